@@ -25,8 +25,8 @@ CLAVE=$(sed -n 's/.*Password=\([^;]*\);.*/\1/p' $APP/Web.config | head -1 | base
 for base in AutoFactura50 consolidadora; do
     mysql -e "USE $base" 2>/dev/null || mysql < $APP/App_Data/$base.sql
 done
-mysql -e "CREATE USER IF NOT EXISTS '$USUARIO'@'127.0.0.1' IDENTIFIED BY '$CLAVE';
-  GRANT ALL ON AutoFactura50.* TO '$USUARIO'@'127.0.0.1'; GRANT ALL ON consolidadora.* TO '$USUARIO'@'127.0.0.1';"
+mysql -e "CREATE USER IF NOT EXISTS '$USUARIO'@'localhost' IDENTIFIED BY '$CLAVE';
+  GRANT ALL ON AutoFactura50.* TO '$USUARIO'@'localhost'; GRANT ALL ON consolidadora.* TO '$USUARIO'@'localhost';"
 
 mkdir -p $RUN
 dotnet build $APP

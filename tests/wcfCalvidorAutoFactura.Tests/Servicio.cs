@@ -33,6 +33,7 @@ namespace wcfCalvidorAutoFactura.Tests
             string url = Environment.GetEnvironmentVariable("SERVICIO_URL") ?? "http://127.0.0.1:8090/Service1.svc";
             BasicHttpBinding binding = new BasicHttpBinding { MaxReceivedMessageSize = 16 << 20 };
             Cliente = new ChannelFactory<IService1>(binding, new EndpointAddress(url)).CreateChannel();
+            ((IClientChannel)Cliente).Open();
         }
 
         private static void Openssl(string argumentos)

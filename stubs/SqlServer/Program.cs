@@ -236,10 +236,6 @@ class Sesion
         {
             int p = BitConverter.ToInt32(d, 0);     // ALL_HEADERS: se salta entero
             int largo = U16(d, p);
-            if (largo == 0xFFFF)
-            {
-                throw new NotSupportedException("RPC por ProcID no soportado");
-            }
             string procedimiento = Texto(d, p + 2, largo * 2);
             p += 2 + largo * 2 + 2;                 // nombre y OptionFlags
 
@@ -273,7 +269,7 @@ class Sesion
         return ms.ToArray();
     }
 
-    // TYPE_INFO y valor de un parámetro: NVARCHAR/NCHAR (también MAX) y NULL.
+    // TYPE_INFO y valor de un parámetro: NVARCHAR/NCHAR y NULL.
     static object LeerValor(byte[] d, ref int p)
     {
         byte tipo = d[p++];
@@ -285,33 +281,10 @@ class Sesion
         {
             throw new NotSupportedException($"Tipo de parámetro TDS 0x{tipo:X2} no soportado");
         }
-        int maximo = U16(d, p);
         p += 2 + 5;                                 // largo máximo y colación
-        if (maximo != 0xFFFF)
-        {
-            int n = U16(d, p);
-            p += 2;
-            if (n == 0xFFFF)
-            {
-                return DBNull.Value;
-            }
-            p += n;
-            return Texto(d, p - n, n);
-        }
-        ulong total = BitConverter.ToUInt64(d, p);  // PLP (NVARCHAR(MAX))
-        p += 8;
-        if (total == ulong.MaxValue)
-        {
-            return DBNull.Value;
-        }
-        var texto = new MemoryStream();
-        for (int n = BitConverter.ToInt32(d, p); n != 0; n = BitConverter.ToInt32(d, p))
-        {
-            texto.Write(d, p + 4, n);
-            p += 4 + n;
-        }
-        p += 4;
-        return Encoding.Unicode.GetString(texto.ToArray());
+        int n = U16(d, p);
+        p += 2 + (n == 0xFFFF ? 0 : n);
+        return n == 0xFFFF ? DBNull.Value : Texto(d, p - n, n);
     }
 
     // COLMETADATA, ROWs y DONEINPROC (DONE_MORE | DONE_COUNT) de un conjunto de resultados.

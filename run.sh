@@ -18,12 +18,12 @@ if [ -n "$faltan" ]; then
     apt-get update && DEBIAN_FRONTEND=noninteractive apt-get install -y $faltan
 fi
 
-# MariaDB, las dos bases y el usuario de Web.config con su contraseña decodificada
+# MariaDB, las dos bases de ejemplo (de nuevo en cada arranque) y el usuario de Web.config con su contraseña decodificada
 pgrep -x mariadbd >/dev/null || service mariadb start
 USUARIO=$(sed -n 's/.*User ID=\([^;]*\);.*/\1/p' $APP/Web.config | head -1)
 CLAVE=$(sed -n 's/.*Password=\([^;]*\);.*/\1/p' $APP/Web.config | head -1 | base64 -d)
 for base in AutoFactura50 consolidadora; do
-    mysql -e "USE $base" 2>/dev/null || mysql < $APP/App_Data/$base.sql
+    mysql < $APP/App_Data/$base.sql
 done
 mysql -e "CREATE USER IF NOT EXISTS '$USUARIO'@'localhost' IDENTIFIED BY '$CLAVE';
   GRANT ALL ON AutoFactura50.* TO '$USUARIO'@'localhost'; GRANT ALL ON consolidadora.* TO '$USUARIO'@'localhost';"

@@ -1,13 +1,15 @@
 // Sustituto del runtime de Crystal Reports (un renderizador solo para Windows que ningún registro sirve), con los
 // miembros que el servicio llama. Load lee del formato .rpt, un marcador de texto plano, una línea "formula NOMBRE"
 // por campo de fórmula y una línea "table NOMBRE" por tabla; ExportToStream da un PDF pequeño, sin comprimir, que
-// imprime el valor de cada fórmula, cada parámetro y cada fila de la fuente de datos de cada tabla.
+// imprime el valor de cada fórmula (un texto entre comillas simples; otra cosa da error, como en Crystal), cada
+// parámetro y cada fila de la fuente de datos de cada tabla.
 using System;
 using System.Collections.Generic;
 using System.Data;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 using CrystalDecisions.Shared;
 
 namespace CrystalDecisions.Shared
@@ -86,8 +88,11 @@ namespace CrystalDecisions.CrystalReports.Engine
             List<string> lineas = new List<string>();
             foreach (FormulaFieldDefinition formula in DataDefinition.FormulaFields.Where(f => !string.IsNullOrEmpty(f.Text)))
             {
-                string texto = formula.Text;
-                lineas.Add(texto.Length > 1 && texto.StartsWith("'") && texto.EndsWith("'") ? texto.Substring(1, texto.Length - 2) : texto);
+                // Un texto de Crystal entre comillas simples, con '' por cada comilla que lleva dentro
+                Match literal = Regex.Match(formula.Text, "^'((?:[^']|'')*)'$");
+                if (!literal.Success)
+                    throw new Exception("Error en la fórmula " + formula.Name + ": " + formula.Text + " no es un texto entre comillas.");
+                lineas.Add(literal.Groups[1].Value.Replace("''", "'"));
             }
             lineas.AddRange(parametros.Select(p => p.Key + ": " + p.Value));
             foreach (Table tabla in Database.Tables.Where(t => t.Datos != null))

@@ -38,6 +38,7 @@ namespace wcfCalvidorAutoFactura.Tests
             string texto = TextoPdf(Servicio.Cliente.GenerarPdfAntiguo(inf));
             Assert.Contains("(FACTURA ELECTRÓNICA DE VENTA)", texto);
             Assert.Contains("(Calvidor Pruebas S.A.S.)", texto);
+            Assert.Contains("(Calle 10 # 20-30, Edificio D'Amato)", texto);
             Assert.Contains("Licencia anual", texto);
         }
 

@@ -1,5 +1,6 @@
 -- Base AutoFactura50 en MariaDB: las tablas y procedimientos con que GenerarPdf arma el PDF de una factura
 -- (SP_ConsultarFacturaPDF) o de una nota crédito (SP_ConsultarDevolucionPDF), y unos datos de ejemplo.
+DROP DATABASE IF EXISTS AutoFactura50;
 CREATE DATABASE AutoFactura50 CHARACTER SET utf8mb4;
 USE AutoFactura50;
 
@@ -67,7 +68,7 @@ END//
 DELIMITER ;
 
 INSERT INTO terceros VALUES
-    ('900123456', '7', 'Calvidor Pruebas S.A.S.', 'Calle 10 # 20-30', '6015550101', 'Bogotá D.C.', '48'),
+    ('900123456', '7', 'Calvidor Pruebas S.A.S.', 'Calle 10 # 20-30, Edificio D''Amato', '6015550101', 'Bogotá D.C.', '48'),
     ('800987654', '3', 'Distribuidora Andina Ltda.', 'Carrera 45 # 12-08', '6045550202', 'Medellín', '49'),
     ('1020304050', '1', 'Cliente Ejemplo', 'Avenida 68 # 1-10', '3005550303', 'Cali', '49');
 

@@ -1,5 +1,6 @@
 -- Base consolidadora en MariaDB: las tablas y procedimientos con que GenerarPdfAntiguo arma el PDF de una factura
 -- (SP_ConsultarFacturaPDF) o de una nota crédito (SP_ConsultarDevolucionPDF) por sus seis claves, y unos datos de ejemplo.
+DROP DATABASE IF EXISTS consolidadora;
 CREATE DATABASE consolidadora CHARACTER SET utf8mb4;
 USE consolidadora;
 
@@ -76,7 +77,7 @@ END//
 DELIMITER ;
 
 INSERT INTO terceros VALUES
-    ('31', '900123456', '7', 'Calvidor Pruebas S.A.S.', 'Calle 10 # 20-30', '6015550101', 'Bogotá D.C.', '48'),
+    ('31', '900123456', '7', 'Calvidor Pruebas S.A.S.', 'Calle 10 # 20-30, Edificio D''Amato', '6015550101', 'Bogotá D.C.', '48'),
     ('31', '800987654', '3', 'Distribuidora Andina Ltda.', 'Carrera 45 # 12-08', '6045550202', 'Medellín', '49'),
     ('13', '1020304050', '1', 'Cliente Ejemplo', 'Avenida 68 # 1-10', '3005550303', 'Cali', '49');
 

@@ -59,6 +59,8 @@ namespace wcfCalvidorAutoFactura.Clases
                     case "insert":
                         adapter.SelectCommand.CommandType = CommandType.Text;
                         adapter.SelectCommand.Parameters.Clear();
+                        if(_parametros)
+                            adapter.SelectCommand.Parameters.AddRange(sqlp.ToArray());
                         adapter.SelectCommand.ExecuteNonQuery();
                         break;
                     case "update":
@@ -73,12 +75,16 @@ namespace wcfCalvidorAutoFactura.Clases
                         adapter.DeleteCommand = new SqlCommand(sqlQuery, sqlConn);
                         adapter.DeleteCommand.CommandType = CommandType.Text;
                         adapter.DeleteCommand.Parameters.Clear();
+                        if(_parametros)
+                            adapter.DeleteCommand.Parameters.AddRange(sqlp.ToArray());
                         adapter.DeleteCommand.ExecuteNonQuery();
                         break;
                     default:
                         {
                             adapter.SelectCommand.CommandType = CommandType.Text;
                             adapter.SelectCommand.Parameters.Clear();
+                            if(_parametros)
+                                adapter.SelectCommand.Parameters.AddRange(sqlp.ToArray());
                             if (_aliasConsulta != null) adapter.Fill(ds, _aliasConsulta);
                             else adapter.Fill(ds);
                             break;
@@ -317,8 +323,9 @@ namespace wcfCalvidorAutoFactura.Clases
         {
             if (transaccion != null)
             {
-                if(transaccion.Connection.State == ConnectionState.Open)
+                if(transaccion.Connection != null && transaccion.Connection.State == ConnectionState.Open)
                     transaccion.Commit();
+                transaccion = null;
             }
             sqlConn.Close();
         }
@@ -327,8 +334,9 @@ namespace wcfCalvidorAutoFactura.Clases
         {
             if (transaccion != null)
             {
-                if (transaccion.Connection.State == ConnectionState.Open)
+                if (transaccion.Connection != null && transaccion.Connection.State == ConnectionState.Open)
                     transaccion.Rollback();
+                transaccion = null;
             }
             sqlConn.Close();
         }

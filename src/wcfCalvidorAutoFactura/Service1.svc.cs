@@ -39,16 +39,16 @@ namespace wcfCalvidorAutoFactura
                 var xmlFirmadoBytes = firmar.FirmarAttachedDocument(bytesXmlAFirmar, DateTime.Now, 1);
 
                 // Reajustes namespaces al AttachedDocument
-                UtilidadesXml class_stringToXml = new UtilidadesXml();
+                UtilidadesXml utilidadesXml = new UtilidadesXml();
                 XmlDocument xml_xmlFirmado = new XmlDocument();
                 xml_xmlFirmado.LoadXml(Encoding.UTF8.GetString(xmlFirmadoBytes));
-                xml_xmlFirmado = class_stringToXml.agregarAtributo(xml_xmlFirmado, "xmlns:ext", "urn:oasis:names:specification:ubl:schema:xsd:CommonExtensionComponents-2");
-                xml_xmlFirmado = class_stringToXml.agregarAtributo(xml_xmlFirmado, "xmlns:ds", "http://www.w3.org/2000/09/xmldsig#");
-                xml_xmlFirmado = class_stringToXml.agregarAtributo(xml_xmlFirmado, "xmlns:cac", "urn:oasis:names:specification:ubl:schema:xsd:CommonAggregateComponents-2");
-                xml_xmlFirmado = class_stringToXml.agregarAtributo(xml_xmlFirmado, "xmlns:cbc", "urn:oasis:names:specification:ubl:schema:xsd:CommonBasicComponents-2");
-                xml_xmlFirmado = class_stringToXml.agregarAtributo(xml_xmlFirmado, "xmlns:ccts", "urn:un:unece:uncefact:data:specification:CoreComponentTypeSchemaModule:2");
-                xml_xmlFirmado = class_stringToXml.agregarAtributo(xml_xmlFirmado, "xmlns:xades", "http://uri.etsi.org/01903/v1.3.2#");
-                xml_xmlFirmado = class_stringToXml.agregarAtributo(xml_xmlFirmado, "xmlns:xades141", "http://uri.etsi.org/01903/v1.4.1#");
+                xml_xmlFirmado = utilidadesXml.agregarAtributo(xml_xmlFirmado, "xmlns:ext", "urn:oasis:names:specification:ubl:schema:xsd:CommonExtensionComponents-2");
+                xml_xmlFirmado = utilidadesXml.agregarAtributo(xml_xmlFirmado, "xmlns:ds", "http://www.w3.org/2000/09/xmldsig#");
+                xml_xmlFirmado = utilidadesXml.agregarAtributo(xml_xmlFirmado, "xmlns:cac", "urn:oasis:names:specification:ubl:schema:xsd:CommonAggregateComponents-2");
+                xml_xmlFirmado = utilidadesXml.agregarAtributo(xml_xmlFirmado, "xmlns:cbc", "urn:oasis:names:specification:ubl:schema:xsd:CommonBasicComponents-2");
+                xml_xmlFirmado = utilidadesXml.agregarAtributo(xml_xmlFirmado, "xmlns:ccts", "urn:un:unece:uncefact:data:specification:CoreComponentTypeSchemaModule:2");
+                xml_xmlFirmado = utilidadesXml.agregarAtributo(xml_xmlFirmado, "xmlns:xades", "http://uri.etsi.org/01903/v1.3.2#");
+                xml_xmlFirmado = utilidadesXml.agregarAtributo(xml_xmlFirmado, "xmlns:xades141", "http://uri.etsi.org/01903/v1.4.1#");
 
                 resp.xmlFirmado = xml_xmlFirmado.InnerXml.Replace("<u xmlns=\"\"></u>", "");
                 return resp;
@@ -99,11 +99,11 @@ namespace wcfCalvidorAutoFactura
                 resp.xmlFirmado = xmlBase64;
 
                 // se guarda el xml
-                using (FileStream fs_xml1 = new FileStream(evento.rutaZip + evento.nombreXML, FileMode.Create))
+                using (FileStream fs_xml = new FileStream(evento.rutaZip + evento.nombreXML, FileMode.Create))
                 {
-                    fs_xml1.Write(xmlFirmadoBytes, 0, xmlFirmadoBytes.Length);
-                    fs_xml1.Close();
-                    fs_xml1.Dispose();
+                    fs_xml.Write(xmlFirmadoBytes, 0, xmlFirmadoBytes.Length);
+                    fs_xml.Close();
+                    fs_xml.Dispose();
                 }
 
                 listaArchivos.Add(evento.rutaZip + evento.nombreXML);
@@ -165,12 +165,12 @@ namespace wcfCalvidorAutoFactura
                     (obj as DataSet).Tables[0].TableName = "paQryFacturas";
                     (obj as DataSet).Tables[1].TableName = "paQryResFiscalesNitProveedor";
                     (obj as DataSet).Tables[2].TableName = "paQryResFiscalesNitCliente";
-                    string fcoFile1 = (infPdf.path) + "FcoEstandar.rpt";
-                    if (File.Exists(fcoFile1))
+                    string fcoFile = (infPdf.path) + "FcoEstandar.rpt";
+                    if (File.Exists(fcoFile))
                     {
                         try
                         {
-                            crysRpt.Load(fcoFile1);
+                            crysRpt.Load(fcoFile);
                             if (crysRpt.DataDefinition.FormulaFields.Cast<FormulaFieldDefinition>().Where(r => r.Name.ToUpper().Equals("FAPP")).Any()) crysRpt.DataDefinition.FormulaFields["FAPP"].Text = "'Calvidor® AutoFactura'";
                             if (crysRpt.DataDefinition.FormulaFields.Cast<FormulaFieldDefinition>().Where(r => r.Name.ToUpper().Equals("FNIT")).Any()) crysRpt.DataDefinition.FormulaFields["FNIT"].Text = "'" + dt.Rows[0]["idtercero"].ToString().Replace("'", "''") + "'";
                             if (crysRpt.DataDefinition.FormulaFields.Cast<FormulaFieldDefinition>().Where(r => r.Name.ToUpper().Equals("FEMP")).Any()) crysRpt.DataDefinition.FormulaFields["FEMP"].Text = "'" + dt.Rows[0]["razonsocial"].ToString().Replace("'", "''") + "'";
@@ -273,11 +273,11 @@ namespace wcfCalvidorAutoFactura
                 resp.xmlFirmado = xmlBase64;
 
                 // se guarda el xml
-                using (FileStream fs_xml1 = new FileStream(fac.rutaZip + fac.nombreXML, FileMode.Create))
+                using (FileStream fs_xml = new FileStream(fac.rutaZip + fac.nombreXML, FileMode.Create))
                 {
-                    fs_xml1.Write(xmlFirmadoBytes, 0, xmlFirmadoBytes.Length);
-                    fs_xml1.Close();
-                    fs_xml1.Dispose();
+                    fs_xml.Write(xmlFirmadoBytes, 0, xmlFirmadoBytes.Length);
+                    fs_xml.Close();
+                    fs_xml.Dispose();
                 }
 
                 listaArchivos.Add(fac.rutaZip + fac.nombreXML);
@@ -398,11 +398,11 @@ namespace wcfCalvidorAutoFactura
                 resp.xmlFirmado = xmlBase64;
 
                 // se guarda el xml
-                using (FileStream fs_xml1 = new FileStream(nota.rutaZip + nota.nombreXML, FileMode.Create))
+                using (FileStream fs_xml = new FileStream(nota.rutaZip + nota.nombreXML, FileMode.Create))
                 {
-                    fs_xml1.Write(xmlFirmadoBytes, 0, xmlFirmadoBytes.Length);
-                    fs_xml1.Close();
-                    fs_xml1.Dispose();
+                    fs_xml.Write(xmlFirmadoBytes, 0, xmlFirmadoBytes.Length);
+                    fs_xml.Close();
+                    fs_xml.Dispose();
                 }
 
                 listaArchivos.Add(nota.rutaZip + nota.nombreXML);
@@ -469,12 +469,12 @@ namespace wcfCalvidorAutoFactura
                     (obj as DataSet).Tables[0].TableName = "paQryFacturas";
                     (obj as DataSet).Tables[1].TableName = "paQryResFiscalesNitProveedor";
                     (obj as DataSet).Tables[2].TableName = "paQryResFiscalesNitCliente";
-                    string fcoFile1 = (infPdf.path) + "FcoEstandar.rpt";
-                    if (File.Exists(fcoFile1))
+                    string fcoFile = (infPdf.path) + "FcoEstandar.rpt";
+                    if (File.Exists(fcoFile))
                     {
                         try
                         {
-                            crysRpt.Load(fcoFile1);
+                            crysRpt.Load(fcoFile);
                             if (crysRpt.DataDefinition.FormulaFields.Cast<FormulaFieldDefinition>().Where(r => r.Name.ToUpper().Equals("FAPP")).Any()) crysRpt.DataDefinition.FormulaFields["FAPP"].Text = "'Calvidor® AutoFactura'";
                             if (crysRpt.DataDefinition.FormulaFields.Cast<FormulaFieldDefinition>().Where(r => r.Name.ToUpper().Equals("FNIT")).Any()) crysRpt.DataDefinition.FormulaFields["FNIT"].Text = "'" + dt.Rows[0]["idtercero"].ToString().Replace("'", "''") + "'";
                             if (crysRpt.DataDefinition.FormulaFields.Cast<FormulaFieldDefinition>().Where(r => r.Name.ToUpper().Equals("FEMP")).Any()) crysRpt.DataDefinition.FormulaFields["FEMP"].Text = "'" + dt.Rows[0]["razonsocial"].ToString().Replace("'", "''") + "'";
@@ -539,7 +539,7 @@ namespace wcfCalvidorAutoFactura
 
             return resp;
         }
-        public DataSet ConsultarFacturaAntigua(InfPdfAntiguo I)
+        public DataSet ConsultarFacturaAntigua(InfPdfAntiguo infPdf)
         {
             DataSet data = new DataSet();
             Conexiones cn = new Conexiones();
@@ -548,17 +548,17 @@ namespace wcfCalvidorAutoFactura
                 cn.setConnection("consolidadora");
 
                 List<SqlParameter> sp_lst = new List<SqlParameter>();
-                SqlParameter _sp_0 = new SqlParameter("@codsucursal", I.codsucursal);
+                SqlParameter _sp_0 = new SqlParameter("@codsucursal", infPdf.codsucursal);
                 sp_lst.Add(_sp_0);
-                SqlParameter _sp_1 = new SqlParameter("@idtercero", I.idtercero);
+                SqlParameter _sp_1 = new SqlParameter("@idtercero", infPdf.idtercero);
                 sp_lst.Add(_sp_1);
-                SqlParameter _sp_2 = new SqlParameter("@codidenfister", I.codidenfister);
+                SqlParameter _sp_2 = new SqlParameter("@codidenfister", infPdf.codidenfister);
                 sp_lst.Add(_sp_2);
-                SqlParameter _sp_3 = new SqlParameter("@numdoc", I.numdoc);
+                SqlParameter _sp_3 = new SqlParameter("@numdoc", infPdf.numdoc);
                 sp_lst.Add(_sp_3);
-                SqlParameter _sp_4 = new SqlParameter("@idcliente", I.idcliente);
+                SqlParameter _sp_4 = new SqlParameter("@idcliente", infPdf.idcliente);
                 sp_lst.Add(_sp_4);
-                SqlParameter _sp_5 = new SqlParameter("@codidenfiscli", I.codidenfiscli);
+                SqlParameter _sp_5 = new SqlParameter("@codidenfiscli", infPdf.codidenfiscli);
                 sp_lst.Add(_sp_5);
 
                 cn.addParametersProc(sp_lst);
@@ -577,7 +577,7 @@ namespace wcfCalvidorAutoFactura
                 return null;
             }
         }
-        public DataSet ConsultarDevolucionAntigua(InfPdfAntiguo I)
+        public DataSet ConsultarDevolucionAntigua(InfPdfAntiguo infPdf)
         {
             DataSet data = new DataSet();
             Conexiones cn = new Conexiones();
@@ -586,17 +586,17 @@ namespace wcfCalvidorAutoFactura
                 cn.setConnection("consolidadora");
 
                 List<SqlParameter> sp_lst = new List<SqlParameter>();
-                SqlParameter _sp_0 = new SqlParameter("@codsucursal", I.codsucursal);
+                SqlParameter _sp_0 = new SqlParameter("@codsucursal", infPdf.codsucursal);
                 sp_lst.Add(_sp_0);
-                SqlParameter _sp_1 = new SqlParameter("@idtercero", I.idtercero);
+                SqlParameter _sp_1 = new SqlParameter("@idtercero", infPdf.idtercero);
                 sp_lst.Add(_sp_1);
-                SqlParameter _sp_2 = new SqlParameter("@codidenfister", I.codidenfister);
+                SqlParameter _sp_2 = new SqlParameter("@codidenfister", infPdf.codidenfister);
                 sp_lst.Add(_sp_2);
-                SqlParameter _sp_3 = new SqlParameter("@numdoc", I.numdoc);
+                SqlParameter _sp_3 = new SqlParameter("@numdoc", infPdf.numdoc);
                 sp_lst.Add(_sp_3);
-                SqlParameter _sp_4 = new SqlParameter("@idcliente", I.idcliente);
+                SqlParameter _sp_4 = new SqlParameter("@idcliente", infPdf.idcliente);
                 sp_lst.Add(_sp_4);
-                SqlParameter _sp_5 = new SqlParameter("@codidenfiscli", I.codidenfiscli);
+                SqlParameter _sp_5 = new SqlParameter("@codidenfiscli", infPdf.codidenfiscli);
                 sp_lst.Add(_sp_5);
 
                 cn.addParametersProc(sp_lst);

@@ -165,9 +165,9 @@ namespace wcfCalvidorAutoFactura.Clases
 
         public TModel ConvertRowToModel<TModel>() where TModel : new()
         {
-            TModel foo = new TModel();
-            SetItemFromRow<TModel>(foo, ds.Tables[0].Rows[0]);
-            return foo;
+            TModel modelo = new TModel();
+            SetItemFromRow<TModel>(modelo, ds.Tables[0].Rows[0]);
+            return modelo;
         }
 
         public List<T> DataTableToList<T>(string[] DatosDt = null) where T : class, new()
@@ -280,9 +280,9 @@ namespace wcfCalvidorAutoFactura.Clases
                 if (transaccion != null)
                     adapter.SelectCommand.Transaction = transaccion;
 
-                foreach (SqlParameter spam in param)
+                foreach (SqlParameter parametro in param)
                 {
-                    adapter.SelectCommand.Parameters.Add(spam);
+                    adapter.SelectCommand.Parameters.Add(parametro);
                 }
 
                 if (_sinresultados)
